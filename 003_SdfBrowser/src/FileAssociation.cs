@@ -1,0 +1,80 @@
+using Microsoft.Win32;
+
+namespace SdfBrowser
+{
+    /// <summary>
+    /// Looks in HKEY_CLASSES_ROOT for the ".ext" key and the ProgID named by its default value.
+    /// </summary>
+    public class FileAssociation
+    {
+        private readonly string ext;
+        private readonly string app;
+
+        public string Extension { get { return ext; } }
+
+        public FileAssociation(string extension, string application)
+        {
+            // Both are required; the extension is passed without its dot, since "." is prepended
+            // on lookup.
+            if (string.IsNullOrEmpty(extension) || string.IsNullOrEmpty(application))
+            {
+                throw new System.ArgumentException("Extension or Application is missing");
+            }
+
+            ext = extension;
+            app = application;
+        }
+
+        public bool ExistsOwn()
+        {
+            RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            if (extension == null) { return false; }
+
+            var appLink = extension.GetValue("", string.Empty)
+                .ToString();
+            if (string.IsNullOrEmpty(appLink)) { return false; }
+
+            RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
+            if (application == null) {  return false; }
+
+            RegistryKey menu = application.OpenSubKey("shell\\open\\command\\", false);
+            if (menu == null) { return false; }
+
+            try
+            {
+                var open = menu.GetValue("", string.Empty).ToString().ToLower();
+
+                // Keeps the text before "%" minus one character: "c:\app.exe %1" gives
+                // "c:\app.exe". A command with no "%", or with "%" first, makes Substring throw,
+                // and the catch returns false.
+                open = open.Substring(0, open.IndexOf("%") - 1);
+                // The match ignores case but must otherwise be exact.
+                if (app.ToLower() != open) { return false; }
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public bool ExistsAny()
+        {
+            RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            if (extension == null) { return false; }
+
+            var appLink = extension.GetValue("", string.Empty)
+                .ToString();
+            if (string.IsNullOrEmpty(appLink)) { return false; }
+
+            RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
+            if (application == null) { return false; }
+
+            // Any application counts if its ProgID has a Shell subkey.
+            application = Registry.ClassesRoot.OpenSubKey(appLink + "\\Shell", false);
+            if (application == null) { return false; }
+
+            return true;
+        }
+    }
+}
