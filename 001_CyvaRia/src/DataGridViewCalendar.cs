@@ -34,7 +34,7 @@ public class DataGridViewCalendarColumn : DataGridViewColumn
 		{
 			// Ensure that the cell used for the template is a CalendarCell.
 			if (value != null && 
-				!value.GetType().IsAssignableFrom(typeof(DataGridViewCalendarCell)))
+				!typeof(DataGridViewCalendarCell).IsAssignableFrom(value.GetType()))
 			{
 				throw new System.InvalidCastException("Must be a DataGridViewCalendarCell");
 			}
@@ -106,4 +106,99 @@ public class DataGridViewCalendarCell : DataGridViewTextBoxCell
 				return DateTime.Now;
 	  }
 	}
+}
+
+/// <summary>
+/// The calendar cell's editing control: a date picker that shows the date in the format
+/// DataGridViewCalendarColumn.CalendarFormat picks.
+/// </summary>
+public class DataGridViewCalendarEditingControl : DateTimePicker, IDataGridViewEditingControl
+{
+  private bool valueChanged = false;
+
+  public DataGridViewCalendarEditingControl()
+  {
+    switch (DataGridViewCalendarColumn.CalendarFormat)
+    {
+      case DataGridViewCalendarColumn.DateFormat.LONG_DATE:
+        this.Format = DateTimePickerFormat.Long; break;
+      case DataGridViewCalendarColumn.DateFormat.MONTH_DAY:
+        this.Format = DateTimePickerFormat.Custom;
+        this.CustomFormat = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.MonthDayPattern; break;
+      case DataGridViewCalendarColumn.DateFormat.YEAR_MONTH:
+        this.Format = DateTimePickerFormat.Custom;
+        this.CustomFormat = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.YearMonthPattern; break;
+      default:
+        this.Format = DateTimePickerFormat.Short; break;
+    }
+  }
+
+  // The whole date goes back to the cell, whichever part the format shows.
+  public object EditingControlFormattedValue
+  {
+    get { return this.Value.ToShortDateString(); }
+    set
+    {
+      if (value is string)
+        this.Value = DateTime.Parse((string)value);
+    }
+  }
+
+  public object GetEditingControlFormattedValue(DataGridViewDataErrorContexts context)
+  {
+    return EditingControlFormattedValue;
+  }
+
+  public void ApplyCellStyleToEditingControl(DataGridViewCellStyle dataGridViewCellStyle)
+  {
+    this.Font = dataGridViewCellStyle.Font;
+    this.CalendarForeColor = dataGridViewCellStyle.ForeColor;
+    this.CalendarMonthBackground = dataGridViewCellStyle.BackColor;
+  }
+
+  public int EditingControlRowIndex { get; set; }
+
+  public bool EditingControlWantsInputKey(Keys key, bool dataGridViewWantsInputKey)
+  {
+    // The picker keeps the keys that move between and change the parts of the date.
+    switch (key & Keys.KeyCode)
+    {
+      case Keys.Left: case Keys.Up: case Keys.Down: case Keys.Right:
+      case Keys.Home: case Keys.End: case Keys.PageDown: case Keys.PageUp:
+        return true;
+      default:
+        return !dataGridViewWantsInputKey;
+    }
+  }
+
+  public void PrepareEditingControlForEdit(bool selectAll)
+  {
+  }
+
+  public bool RepositionEditingControlOnValueChange
+  {
+    get { return false; }
+  }
+
+  public DataGridView EditingControlDataGridView { get; set; }
+
+  public bool EditingControlValueChanged
+  {
+    get { return valueChanged; }
+    set { valueChanged = value; }
+  }
+
+  public Cursor EditingPanelCursor
+  {
+    get { return base.Cursor; }
+  }
+
+  protected override void OnValueChanged(EventArgs eventargs)
+  {
+    // Tells the grid that the cell has changed.
+    valueChanged = true;
+    if (this.EditingControlDataGridView != null)
+      this.EditingControlDataGridView.NotifyCurrentCellDirty(true);
+    base.OnValueChanged(eventargs);
+  }
 }

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing.Printing;
+using System.Windows.Forms;
+using CyvaRia;
+using Xunit;
+
+namespace Tests
+{
+    public class ReportAndCalendarTests : GridFixture
+    {
+        public ReportAndCalendarTests() : base(
+            "create table Items (Id int identity primary key, Name nvarchar(50), Price money, Made datetime)",
+            "insert into Items (Name, Price, Made) values ('Pen', 1.5, '2020-01-02 00:00:00')",
+            "insert into Items (Name, Price, Made) values ('Ink', 2.25, '2021-03-04 00:00:00')")
+        {
+        }
+
+        /// <summary>The grid's report, printed to page images instead of a printer.</summary>
+        class PreviewReport : GridReports
+        {
+            public PreviewReport(SqlGrid grid) : base((DataView)grid.DataSource, grid.Columns, null)
+            {
+                PrinterSetup(false);
+                reportDocument.PrintController = new PreviewPrintController();
+            }
+
+            public int Pages { get { return ((PreviewPrintController)reportDocument.PrintController).GetPreviewPageInfo().Length; } }
+        }
+
+        [Fact]
+        public void PrintsTheShownColumnsWithTheSummaryRow()
+        {
+            grid.Init(conn, "select Id, Name, Price, Made from Items");
+            grid.Fill();
+            var report = new PreviewReport(grid) { PrintTitle = "Items", HideColumns = new[] { 0, 3 } };
+            var asked = new List<string>();
+            string total = null;
+            report.SummaryRowH = (column, view) =>
+            {
+                asked.Add(column);
+                return column == "Price" ? total = view.Table.Compute("sum(Price)", "").ToString() : "";
+            };
+
+            report.Print(true);
+
+            Assert.Equal(1, report.Pages);
+            Assert.Equal(new[] { "Name", "Price" }, asked);
+            Assert.Equal(3.75m, decimal.Parse(total));
+            Assert.Equal(new[] { 1, 2 }, report.ShowColumns);
+        }
+
+        // Mono's DataGridViewTextBoxCell puts its own text box in the grid while a cell starts
+        // editing, so the picker is handed the cell's formatted value here as the grid hands it.
+        [Fact]
+        public void CalendarCellHandsItsDateToThePicker()
+        {
+            var calendarGrid = new DataGridView();
+            form.Controls.Add(calendarGrid);
+            DataGridViewCalendarColumn.CalendarFormat = DataGridViewCalendarColumn.DateFormat.LONG_DATE;
+            try
+            {
+                var column = new DataGridViewCalendarColumn();
+                calendarGrid.Columns.Add(column);
+                calendarGrid.Rows.Add(new DateTime(2021, 3, 4));
+                DataGridViewCell cell = calendarGrid[0, 0];
+                Assert.Equal(new DateTime(2021, 3, 4).ToLongDateString(), cell.FormattedValue);
+
+                var picker = new DataGridViewCalendarEditingControl { EditingControlFormattedValue = cell.FormattedValue };
+                Assert.Equal(DateTimePickerFormat.Long, picker.Format);
+                Assert.Equal(new DateTime(2021, 3, 4), picker.Value);
+                picker.Value = new DateTime(2022, 5, 6);
+                Assert.Equal(new DateTime(2022, 5, 6), cell.ParseFormattedValue(picker.GetEditingControlFormattedValue(DataGridViewDataErrorContexts.Commit), cell.InheritedStyle, null, null));
+
+                Assert.Throws<InvalidCastException>(() => column.CellTemplate = new DataGridViewTextBoxCell());
+            }
+            finally
+            {
+                DataGridViewCalendarColumn.CalendarFormat = DataGridViewCalendarColumn.DateFormat.SHORT_DATE;
+            }
+        }
+    }
+}
