@@ -46,6 +46,36 @@ namespace Tests
             Assert.False(db.IsConnected);
             db.Reconnect();
             Assert.Equal("2", db.QueryElement("select count(*) from Items"));
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void DatabaseToolsKeepTheDataAndTellTheVersion()
+        {
+            string made = path + ".new";
+            try
+            {
+                Assert.True(DbOperationsSqlSCe.CreateDB(DbOperationsSqlSCe.BuildConnectionString(made), "4.0"));
+                Assert.Equal("4.0", DbOperationsSqlSCe.GetVersion(made));
+            }
+            finally
+            {
+                File.Delete(made);
+            }
+
+            string cs = DbOperationsSqlSCe.BuildConnectionString(path);
+            Assert.True(DbOperationsSqlSCe.CompactDB(cs));
+            Assert.True(DbOperationsSqlSCe.RepairDB(cs));
+            byte[] bytes = File.ReadAllBytes(path);
+            BitConverter.GetBytes(0x00357b9d).CopyTo(bytes, 16);
+            File.WriteAllBytes(path, bytes);
+            Assert.Equal("3.5", DbOperationsSqlSCe.GetVersion(path));
+            Assert.True(DbOperationsSqlSCe.UpgradeDB(cs, "4.0"));
+            Assert.Equal("4.0", DbOperationsSqlSCe.GetVersion(path));
+
+            var db = new DbOperationsSqlSCe(cs);
+            Assert.Equal("2", db.QueryElement("select count(*) from Items"));
+            db.Disconnect();
         }
 
         [Fact]
@@ -55,6 +85,7 @@ namespace Tests
             DbOperations.DefaultRethrowException = true;
             var db = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(path));
             Assert.ThrowsAny<Exception>(() => db.Execute("delete from Nothing"));
+            db.Disconnect();
 
             DbOperations.DefaultRethrowException = false;
             db = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(path));
@@ -62,6 +93,7 @@ namespace Tests
             Assert.Empty(db.QueryColumn("select * from Nothing"));
             Assert.Equal("", db.QueryElement("select * from Nothing"));
             Assert.Equal(0, db.Execute("delete from Nothing"));
+            db.Disconnect();
         }
 
         [Fact]
@@ -77,6 +109,7 @@ namespace Tests
 
                 var db = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(locked, "s;cret"));
                 Assert.Equal("2", db.QueryElement("select count(*) from Items"));
+                db.Disconnect();
             }
             finally
             {

@@ -896,7 +896,7 @@ namespace SdfBrowser
 				return;
 			if (DbOperationsSqlSCe.RepairDB(DbOperationsSqlSCe.BuildConnectionString(ofd.FileName)))
 			{
-				MessageBox.Info("Successfully compacted");
+				MessageBox.Info("Successfully repaired");
 			}
 		}
 

@@ -9,10 +9,10 @@ namespace SdfBrowser
 {
     public partial class ViewHistory : Window, INotifyPropertyChanged
     {
-        readonly CyvaRia.History history;
+        readonly CyvaRia.History<string> history;
         public IEnumerable<string> Items { get; private set; }
         public string Selected { get; private set; }
-        public ViewHistory(CyvaRia.History history)
+        public ViewHistory(CyvaRia.History<string> history)
         {
             InitializeComponent();
             this.history = history;

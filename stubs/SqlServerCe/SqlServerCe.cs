@@ -1,11 +1,16 @@
 // Stand-in for SQL Server Compact (System.Data.SqlServerCe), whose engine is Windows-native and
 // is served by no registry. It keeps the members that the project calls and hands the storage on
-// to SQLite (Microsoft.Data.Sqlite over the system's libsqlite3): a .sdf made here is an SQLite
-// file. Connection strings keep SQL CE's form ("Data Source=...;Password=..."). SQLite has no
-// password of its own: the stand-in keeps a hash of it in the file's user_version and refuses
-// another one, but does not encrypt. Of SQL CE's dialect it maps what the project's SQL uses:
+// to SQLite (Microsoft.Data.Sqlite over the system's libsqlite3). A .sdf made here holds a header
+// with SQL CE's version signature at byte 16 (the one that the program reads), then an SQLite
+// database, which an open connection works on in a temporary copy and writes back after each
+// statement run with ExecuteNonQuery, and when it closes.
+// Connection strings keep SQL CE's form ("Data Source=...;Password=..."). SQLite has no password
+// of its own: the stand-in keeps a hash of it in the database's user_version and refuses another
+// one, but does not encrypt. Of SQL CE's dialect it maps what the project's SQL uses:
 // information_schema.tables, .columns and .indexes, "select top(n)" and "int identity".
 using System.Data.Common;
+using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,28 +20,57 @@ namespace System.Data.SqlServerCe
 {
     public class SqlCeConnection : SqliteConnection
     {
-        readonly string password;
+        readonly string source, password;
+        string copy;
+        internal int Signature;
 
         public SqlCeConnection(string connectionString)
-            : base(SqlCeEngine.Map(connectionString, SqliteOpenMode.ReadWrite))
         {
+            source = SqlCeEngine.Source(connectionString);
             password = SqlCeEngine.Password(connectionString);
         }
 
         public override void Open()
         {
-            base.Open();
-            using (var cmd = base.CreateCommand())
+            copy = Path.GetTempFileName();
+            try
             {
-                cmd.CommandText = "PRAGMA user_version";
-                if (Convert.ToInt32(cmd.ExecuteScalar()) != SqlCeEngine.Hash(password))
+                Signature = SqlCeEngine.Unpack(source, copy);
+                ConnectionString = SqlCeEngine.Map(copy, SqliteOpenMode.ReadWrite);
+                base.Open();
+                using (var cmd = base.CreateCommand())
                 {
-                    Close();
-                    throw new InvalidOperationException("The specified password does not match the database password. [ Data Source = " + DataSource + " ]");
+                    cmd.CommandText = "PRAGMA user_version";
+                    if (Convert.ToInt32(cmd.ExecuteScalar()) != SqlCeEngine.Hash(password))
+                        throw new InvalidOperationException("The specified password does not match the database password. [ Data Source = " + source + " ]");
+                    cmd.CommandText = SqlCeEngine.InformationSchema;
+                    cmd.ExecuteNonQuery();
                 }
-                cmd.CommandText = SqlCeEngine.InformationSchema;
-                cmd.ExecuteNonQuery();
             }
+            catch
+            {
+                base.Close();
+                File.Delete(copy);
+                copy = null;
+                throw;
+            }
+        }
+
+        /// <summary>Writes the working copy back into the .sdf.</summary>
+        public override void Close()
+        {
+            base.Close();
+            if (copy == null) return;
+            SqlCeEngine.Pack(copy, source, Signature);
+            File.Delete(copy);
+            copy = null;
+        }
+
+        /// <summary>Writes what a statement changed back into the .sdf, outside a transaction.</summary>
+        internal void Flush()
+        {
+            if (copy != null && Transaction == null)
+                SqlCeEngine.Pack(copy, source, Signature);
         }
 
         public override SqliteCommand CreateCommand()
@@ -64,6 +98,13 @@ namespace System.Data.SqlServerCe
         public override SqliteParameter CreateParameter()
         {
             return new SqlCeParameter();
+        }
+
+        public override int ExecuteNonQuery()
+        {
+            int rows = base.ExecuteNonQuery();
+            (Connection as SqlCeConnection)?.Flush();
+            return rows;
         }
     }
 
@@ -137,6 +178,11 @@ namespace System.Data.SqlServerCe
 
     public class SqlCeEngine
     {
+        // The .sdf header: a mark of this stand-in, then the version signature at byte 16.
+        const int HeaderSize = 32;
+        static readonly byte[] Mark = Encoding.ASCII.GetBytes("SqlCe on SQLite\0");
+        const int Version40 = 0x003d0900;
+
         readonly string connectionString;
 
         public SqlCeEngine(string connectionString)
@@ -144,45 +190,67 @@ namespace System.Data.SqlServerCe
             this.connectionString = connectionString;
         }
 
+        /// <summary>Makes a new database of this engine's version, 4.0.</summary>
         public void CreateDatabase()
         {
-            if (IO.File.Exists(Source(connectionString)))
+            if (File.Exists(Source(connectionString)))
                 throw new InvalidOperationException("The database file already exists. [ File name = " + Source(connectionString) + " ]");
-            using (var conn = new SqliteConnection(Map(connectionString, SqliteOpenMode.ReadWriteCreate)))
-                SetPassword(conn, Password(connectionString));
+            string copy = Path.GetTempFileName();
+            try
+            {
+                SetPassword(copy, Password(connectionString));
+                Pack(copy, Source(connectionString), Version40);
+            }
+            finally
+            {
+                File.Delete(copy);
+            }
         }
 
-        /// <summary>Rebuilds the file in place, or into destConnectionString's file with its password.</summary>
+        /// <summary>Rebuilds the database in place, or into destConnectionString's file with its password.</summary>
         public void Compact(string destConnectionString)
+        {
+            string copy = Path.GetTempFileName();
+            try
+            {
+                int signature;
+                using (var conn = new SqlCeConnection(connectionString))
+                {
+                    conn.Open();
+                    signature = conn.Signature;
+                    using (var cmd = conn.CreateCommand())
+                    {
+                        if (string.IsNullOrEmpty(destConnectionString))
+                        {
+                            cmd.CommandText = "VACUUM";
+                            cmd.ExecuteNonQuery();
+                            return;
+                        }
+                        cmd.CommandText = "VACUUM INTO @dest";
+                        cmd.Parameters.AddWithValue("@dest", copy);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+                SetPassword(copy, Password(destConnectionString));
+                Pack(copy, Source(destConnectionString), signature);
+            }
+            finally
+            {
+                File.Delete(copy);
+            }
+        }
+
+        /// <summary>Marks the database as of this engine's version; SQLite's format stays as it is.</summary>
+        public void Upgrade()
         {
             using (var conn = new SqlCeConnection(connectionString))
             {
                 conn.Open();
-                using (var cmd = conn.CreateCommand())
-                {
-                    if (string.IsNullOrEmpty(destConnectionString))
-                    {
-                        cmd.CommandText = "VACUUM";
-                        cmd.ExecuteNonQuery();
-                        return;
-                    }
-                    cmd.CommandText = "VACUUM INTO @dest";
-                    cmd.Parameters.AddWithValue("@dest", Source(destConnectionString));
-                    cmd.ExecuteNonQuery();
-                }
+                conn.Signature = Version40;
             }
-            using (var dest = new SqliteConnection(Map(destConnectionString, SqliteOpenMode.ReadWrite)))
-                SetPassword(dest, Password(destConnectionString));
         }
 
-        /// <summary>SQLite has one file format: the file is checked to open with its password.</summary>
-        public void Upgrade()
-        {
-            using (var conn = new SqlCeConnection(connectionString))
-                conn.Open();
-        }
-
-        /// <summary>Checks the file's integrity and rebuilds it in place.</summary>
+        /// <summary>Checks the database's integrity and rebuilds it in place.</summary>
         public void Repair(string destConnectionString, RepairOption option)
         {
             using (var conn = new SqlCeConnection(connectionString))
@@ -199,13 +267,45 @@ namespace System.Data.SqlServerCe
             Compact(destConnectionString);
         }
 
-        static void SetPassword(SqliteConnection conn, string password)
+        /// <summary>Copies the SQLite database out of an .sdf; gives its version signature.</summary>
+        internal static int Unpack(string sdf, string copy)
         {
-            conn.Open();
-            using (var cmd = conn.CreateCommand())
+            if (!File.Exists(sdf))
+                throw new FileNotFoundException("The database file cannot be found. Check the path to the database. [ Data Source = " + sdf + " ]");
+            using (FileStream input = File.OpenRead(sdf))
             {
-                cmd.CommandText = "PRAGMA user_version = " + Hash(password);
-                cmd.ExecuteNonQuery();
+                var header = new byte[HeaderSize];
+                if (input.Read(header, 0, HeaderSize) != HeaderSize || !header.Take(Mark.Length).SequenceEqual(Mark))
+                    throw new InvalidOperationException("The database file is not of this engine's format. [ Data Source = " + sdf + " ]");
+                using (FileStream output = File.Create(copy))
+                    input.CopyTo(output);
+                return BitConverter.ToInt32(header, 16);
+            }
+        }
+
+        internal static void Pack(string copy, string sdf, int signature)
+        {
+            var header = new byte[HeaderSize];
+            Mark.CopyTo(header, 0);
+            BitConverter.GetBytes(signature).CopyTo(header, 16);
+            using (FileStream output = File.Create(sdf))
+            using (FileStream input = File.OpenRead(copy))
+            {
+                output.Write(header, 0, HeaderSize);
+                input.CopyTo(output);
+            }
+        }
+
+        static void SetPassword(string database, string password)
+        {
+            using (var conn = new SqliteConnection(Map(database, SqliteOpenMode.ReadWriteCreate)))
+            {
+                conn.Open();
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "PRAGMA user_version = " + Hash(password);
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
@@ -214,7 +314,7 @@ namespace System.Data.SqlServerCe
             return new DbConnectionStringBuilder { ConnectionString = connectionString };
         }
 
-        static string Source(string connectionString)
+        internal static string Source(string connectionString)
         {
             object source;
             Parse(connectionString).TryGetValue("Data Source", out source);
@@ -228,9 +328,9 @@ namespace System.Data.SqlServerCe
             return (string)password ?? "";
         }
 
-        internal static string Map(string connectionString, SqliteOpenMode mode)
+        internal static string Map(string database, SqliteOpenMode mode)
         {
-            return new SqliteConnectionStringBuilder { DataSource = Source(connectionString), Mode = mode, Pooling = false }.ToString();
+            return new SqliteConnectionStringBuilder { DataSource = database, Mode = mode, Pooling = false }.ToString();
         }
 
         /// <summary>0 for no password, else 32 bits of its SHA-256.</summary>
