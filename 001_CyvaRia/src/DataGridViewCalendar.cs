@@ -139,8 +139,9 @@ public class DataGridViewCalendarEditingControl : DateTimePicker, IDataGridViewE
     get { return this.Value.ToShortDateString(); }
     set
     {
-      if (value is string)
-        this.Value = DateTime.Parse((string)value);
+      DateTime date;
+      if (value is string && DateTime.TryParse((string)value, out date))
+        this.Value = date;
     }
   }
 

@@ -52,6 +52,7 @@ namespace daReport
                     e.Graphics.DrawString(data.Columns[c].ColumnName, bold, Brushes.Black, new RectangleF(area.Left + c * width, y, width, height), format);
                 y += height;
                 e.Graphics.DrawLine(Pens.Black, area.Left, y, area.Right, y);
+                y += 2;
                 // A page takes at least one row.
                 for (int first = next; next < data.Rows.Count && (y + height <= area.Bottom || next == first); next++, y += height)
                     for (int c = 0; c < data.Columns.Count; c++)
