@@ -333,7 +333,7 @@ namespace System.Data.SqlServerCe
             return new SqliteConnectionStringBuilder { DataSource = database, Mode = mode, Pooling = false }.ToString();
         }
 
-        /// <summary>0 for no password, else 32 bits of its SHA-256.</summary>
+        /// <summary>0 for no password, else 32 bits of its SHA-256 (never 0).</summary>
         internal static int Hash(string password)
         {
             if (string.IsNullOrEmpty(password)) return 0;
