@@ -50,19 +50,12 @@ namespace Example
 
         static void Create(string connectionString)
         {
-            new SqlCeEngine(connectionString).CreateDatabase();
-            using (var connection = new SqlCeConnection(connectionString))
-            {
-                connection.Open();
-                foreach (string sql in new[]
-                {
-                    "create table People (Id int identity primary key, Name nvarchar(50), Age int, Born datetime)",
-                    "insert into People (Name, Age, Born) values ('Ann', 30, '1994-05-06 00:00:00')",
-                    "insert into People (Name, Age, Born) values ('Bob', 40, '1984-01-02 00:00:00')",
-                })
-                    using (var command = new SqlCeCommand(sql, connection))
-                        command.ExecuteNonQuery();
-            }
+            DbOperationsSqlSCe.CreateDB(connectionString, "4.0");
+            var db = new DbOperationsSqlSCe(connectionString);
+            db.Execute("create table People (Id int identity primary key, Name nvarchar(50), Age int, Born datetime)");
+            db.Execute("insert into People (Name, Age, Born) values ('Ann', 30, '1994-05-06 00:00:00')");
+            db.Execute("insert into People (Name, Age, Born) values ('Bob', 40, '1984-01-02 00:00:00')");
+            db.Disconnect();
         }
     }
 }

@@ -113,8 +113,6 @@ namespace ReportPrinting
         /// <summary>Prints from y within area; false when the page is full and the rest goes on the next one.</summary>
         internal abstract bool Print(Graphics g, RectangleF area, ref float y);
 
-        internal virtual void Restart() { }
-
         internal static StringAlignment Align(HorizontalAlignment alignment)
         {
             return alignment == HorizontalAlignment.Left ? StringAlignment.Near
@@ -191,12 +189,6 @@ namespace ReportPrinting
 
         /// <summary>When false, a table wider than the page is narrowed to fit it.</summary>
         public bool AllowMultiPageWidth { get; set; }
-
-        internal override void Restart()
-        {
-            next = 0;
-            widths = null;
-        }
 
         static string Text(object value)
         {
@@ -299,7 +291,6 @@ namespace ReportPrinting
             PageHeader = PageFooter = null;
             current = page = 0;
             if (ReportMaker != null) ReportMaker.MakeDocument(this);
-            foreach (Section section in Sections) section.Restart();
         }
 
         /// <summary>Draws a header or footer band's left, centre and right texts; gives its height.</summary>
