@@ -51,10 +51,9 @@ namespace Tests
             Assert.Equal(new[] { 1, 2 }, report.ShowColumns);
         }
 
-        // Mono's DataGridViewTextBoxCell puts its own text box in the grid while a cell starts
-        // editing, so the picker is handed the cell's formatted value here as the grid hands it.
+        // A date edited as a user does: the picker under .NET, Mono's own text box in its place.
         [Fact]
-        public void CalendarCellHandsItsDateToThePicker()
+        public void CalendarCellTakesADateEditedInTheGrid()
         {
             var calendarGrid = new DataGridView();
             form.Controls.Add(calendarGrid);
@@ -64,14 +63,21 @@ namespace Tests
                 var column = new DataGridViewCalendarColumn();
                 calendarGrid.Columns.Add(column);
                 calendarGrid.Rows.Add(new DateTime(2021, 3, 4));
-                DataGridViewCell cell = calendarGrid[0, 0];
-                Assert.Equal(new DateTime(2021, 3, 4).ToLongDateString(), cell.FormattedValue);
+                Assert.Equal(new DateTime(2021, 3, 4).ToLongDateString(), calendarGrid[0, 0].FormattedValue);
+                Assert.Equal(DateTimePickerFormat.Long, new DataGridViewCalendarEditingControl().Format);
 
-                var picker = new DataGridViewCalendarEditingControl { EditingControlFormattedValue = cell.FormattedValue };
-                Assert.Equal(DateTimePickerFormat.Long, picker.Format);
-                Assert.Equal(new DateTime(2021, 3, 4), picker.Value);
-                picker.Value = new DateTime(2022, 5, 6);
-                Assert.Equal(new DateTime(2022, 5, 6), cell.ParseFormattedValue(picker.GetEditingControlFormattedValue(DataGridViewDataErrorContexts.Commit), cell.InheritedStyle, null, null));
+                calendarGrid.CurrentCell = calendarGrid[0, 0];
+                Assert.True(calendarGrid.BeginEdit(true));
+                var picker = calendarGrid.EditingControl as DataGridViewCalendarEditingControl;
+                if (picker != null)
+                {
+                    Assert.Equal(new DateTime(2021, 3, 4), picker.Value);
+                    picker.Value = new DateTime(2022, 5, 6);
+                }
+                else
+                    calendarGrid.EditingControl.Text = new DateTime(2022, 5, 6).ToLongDateString();
+                Assert.True(calendarGrid.EndEdit());
+                Assert.Equal(new DateTime(2022, 5, 6), calendarGrid[0, 0].Value);
 
                 Assert.Throws<InvalidCastException>(() => column.CellTemplate = new DataGridViewTextBoxCell());
             }

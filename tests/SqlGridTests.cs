@@ -49,8 +49,6 @@ namespace Tests
             Assert.Equal(0L, Scalar("select count(*) from People where Name = 'Cid'"));
             Assert.Equal(50L, Scalar("select Age from People where Name = 'Dan'"));
 
-            // Mono's DataGridView shows no rows for an editable grid refilled, so the refilled view
-            // is read.
             grid.Refill();
             view = (DataView)grid.DataSource;
             Assert.Equal(new object[] { "Anna", "Bob", "Dan" }, new[] { view[0]["Name"], view[1]["Name"], view[2]["Name"] });

@@ -71,6 +71,9 @@ public class DataGridViewCalendarCell : DataGridViewTextBoxCell
     base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
     DataGridViewCalendarEditingControl ctl =
       this.DataGridView.EditingControl as DataGridViewCalendarEditingControl;
+    // Mono's text box stands in for the picker: the date is edited as text there.
+    if (ctl == null)
+      return;
 
     // Use the default row value when Value property is null.
     if (this.Value is DateTime)
