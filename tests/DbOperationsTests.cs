@@ -96,25 +96,24 @@ namespace Tests
             db.Disconnect();
         }
 
+        // As Tools > Set password does it, on the file that the window has open; the window then closes.
         [Fact]
         public void APasswordSetByCompactingIsAskedFor()
         {
-            string locked = path + ".locked";
-            try
-            {
-                Assert.True(DbOperationsSqlSCe.CompactDB(DbOperationsSqlSCe.BuildConnectionString(path),
-                    DbOperationsSqlSCe.BuildConnectionString(locked, "s;cret")));
-                var e = Assert.ThrowsAny<Exception>(() => new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(locked)));
-                Assert.StartsWith("The specified password does not match the database password", e.Message);
+            var window = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(path));
+            Assert.Equal("2", window.QueryElement("select count(*) from Items"));
+            string temp = Path.GetTempFileName();
+            Assert.True(DbOperationsSqlSCe.CompactDB(DbOperationsSqlSCe.BuildConnectionString(path),
+                DbOperationsSqlSCe.BuildConnectionString(temp, "s;cret")));
+            File.Delete(path);
+            File.Move(temp, path);
+            window.Disconnect();
 
-                var db = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(locked, "s;cret"));
-                Assert.Equal("2", db.QueryElement("select count(*) from Items"));
-                db.Disconnect();
-            }
-            finally
-            {
-                File.Delete(locked);
-            }
+            var e = Assert.ThrowsAny<Exception>(() => new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(path)));
+            Assert.StartsWith("The specified password does not match the database password", e.Message);
+            var db = new DbOperationsSqlSCe(DbOperationsSqlSCe.BuildConnectionString(path, "s;cret"));
+            Assert.Equal("2", db.QueryElement("select count(*) from Items"));
+            db.Disconnect();
         }
 
         [Fact]

@@ -80,12 +80,12 @@ namespace Tests
         public void CommandLinePatternTakesThePathAfterTheExe()
         {
             // Built as MainWindow builds it from the exe's path.
-            string exe = @"C:\Apps\SdfBrowser.exe";
-            string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", exe.Replace("\\", "\\\\").Replace(".", "\\."));
+            string exe = @"C:\Program Files (x86)\SdfBrowser.exe";
+            string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", Regex.Escape(exe));
 
-            Assert.Equal(@"D:\my data\a.sdf", RegexCaptures.ExtractOne(pattern, "\"C:\\Apps\\SdfBrowser.exe\" \"D:\\my data\\a.sdf\"", RegexOptions.IgnoreCase));
-            Assert.Equal(@"D:\my data\a.sdf-auto", RegexCaptures.ExtractOne(pattern, @"c:\apps\sdfbrowser.exe D:\my data\a.sdf-auto ", RegexOptions.IgnoreCase));
-            Assert.Null(RegexCaptures.ExtractOne(pattern, "\"C:\\Apps\\SdfBrowser.exe\"", RegexOptions.IgnoreCase));
+            Assert.Equal(@"D:\my data\a.sdf", RegexCaptures.ExtractOne(pattern, "\"C:\\Program Files (x86)\\SdfBrowser.exe\" \"D:\\my data\\a.sdf\"", RegexOptions.IgnoreCase));
+            Assert.Equal(@"D:\my data\a.sdf-auto", RegexCaptures.ExtractOne(pattern, @"c:\program files (x86)\sdfbrowser.exe D:\my data\a.sdf-auto ", RegexOptions.IgnoreCase));
+            Assert.Null(RegexCaptures.ExtractOne(pattern, "\"C:\\Program Files (x86)\\SdfBrowser.exe\"", RegexOptions.IgnoreCase));
             Assert.Equal("Ddl", "ddl".Capitalize());
         }
     }

@@ -80,15 +80,18 @@ namespace SdfBrowser
 			sqlHistory.MaxSize = Properties.Settings.Default.HistorySize;
 			sqlHistoryWalker = new HistoryWalker<string>(sqlHistory);
 
+			editor.WordWrap = Properties.Settings.Default.EditorWordWrap;
+			editor.ShowLineNumbers = Properties.Settings.Default.EditorShowLineNumbers;
+
 			if (Environment.GetCommandLineArgs().Length > 1)
 			{
 				// Builds a pattern that strips the executable path, quoted or not, from the raw
 				// command line and captures everything after it. Working from the whole line keeps
-				// a path with spaces in one piece even if it was passed unquoted. Only '\' and '.'
-				// in the executable path are escaped. The capture needs at least three characters
+				// a path with spaces in one piece even if it was passed unquoted. The executable path
+				// is escaped with Regex.Escape. The capture needs at least three characters
 				// and drops surrounding quotes and whitespace; for example,
 				// `"C:\Apps\SdfBrowser.exe" "D:\my data\a.sdf"` yields `D:\my data\a.sdf`.
-				string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", Environment.GetCommandLineArgs()[0].Replace("\\", "\\\\").Replace(".", "\\."));
+				string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", System.Text.RegularExpressions.Regex.Escape(Environment.GetCommandLineArgs()[0]));
 				string path = RegexCaptures.ExtractOne(pattern, Environment.CommandLine, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
 				if (File.Exists(path))
@@ -115,8 +118,6 @@ namespace SdfBrowser
 			}
 			defaultSdfViewer.IsChecked = fileAssociation.ExistsOwn();
 			defaultSdfAutoViewer.IsChecked = fileAssociationAuto.ExistsOwn();
-			editor.WordWrap = Properties.Settings.Default.EditorWordWrap;
-			editor.ShowLineNumbers = Properties.Settings.Default.EditorShowLineNumbers;
 			editor.TextArea.TextEntering += new TextCompositionEventHandler(editor_TextArea_TextEntering);
 			editor.TextArea.TextEntered += new TextCompositionEventHandler(editor_TextArea_TextEntered);
 		}

@@ -2,7 +2,7 @@
 // It keeps the members that SdfBrowser's MainWindow, TextViewer and CompletionData call: a plain
 // WPF text box does the editing, beside a margin of line numbers, and a completion window lists
 // the entries that start with the word typed since it opened and puts the chosen one in the
-// word's place. A highlighting definition is read, but the text is shown plain.
+// word's place; nothing is chosen until part of a word is typed or an arrow key picks one. A highlighting definition is read, but the text is shown plain.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -226,11 +226,11 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             InsertionRequested?.Invoke(this, e);
         }
 
+        /// <summary>Nothing is selected until part of a name is typed (or an arrow key moves in the list).</summary>
         internal void Filter(string word)
         {
             ListBox.Items.Filter = d => ((ICompletionData)d).Text.StartsWith(word, StringComparison.OrdinalIgnoreCase);
-            if (ListBox.Items.Count > 0)
-                ListBox.SelectedIndex = 0;
+            ListBox.SelectedIndex = word.Length > 0 && ListBox.Items.Count > 0 ? 0 : -1;
         }
     }
 
@@ -292,6 +292,12 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
                     break;
                 case Key.Enter:
                 case Key.Tab:
+                    // With nothing selected, the key goes on to the editor as typed.
+                    if (list.SelectedItem == null)
+                    {
+                        Close();
+                        return;
+                    }
                     CompletionList.RequestInsertion(e);
                     break;
                 case Key.Escape:

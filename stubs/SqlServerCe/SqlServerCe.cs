@@ -3,7 +3,8 @@
 // to SQLite (Microsoft.Data.Sqlite over the system's libsqlite3). A .sdf made here holds a header
 // with SQL CE's version signature at byte 16 (the one that the program reads), then an SQLite
 // database, which an open connection works on in a temporary copy and writes back after each
-// statement run with ExecuteNonQuery, and when it closes.
+// statement run with ExecuteNonQuery outside a transaction, and when it closes if it changed
+// something since (inside a transaction, or a new version signature).
 // Connection strings keep SQL CE's form ("Data Source=...;Password=..."). SQLite has no password
 // of its own: the stand-in keeps a hash of it in the database's user_version and refuses another
 // one, but does not encrypt. Of SQL CE's dialect it maps what the project's SQL uses:
@@ -22,7 +23,15 @@ namespace System.Data.SqlServerCe
     {
         readonly string source, password;
         string copy;
-        internal int Signature;
+        int signature;
+        // Set when the working copy holds what the .sdf does not.
+        bool changed;
+
+        internal int Signature
+        {
+            get { return signature; }
+            set { signature = value; changed = true; }
+        }
 
         public SqlCeConnection(string connectionString)
         {
@@ -35,7 +44,8 @@ namespace System.Data.SqlServerCe
             copy = Path.GetTempFileName();
             try
             {
-                Signature = SqlCeEngine.Unpack(source, copy);
+                signature = SqlCeEngine.Unpack(source, copy);
+                changed = false;
                 ConnectionString = SqlCeEngine.Map(copy, SqliteOpenMode.ReadWrite);
                 base.Open();
                 using (var cmd = base.CreateCommand())
@@ -56,12 +66,13 @@ namespace System.Data.SqlServerCe
             }
         }
 
-        /// <summary>Writes the working copy back into the .sdf.</summary>
+        /// <summary>Writes the working copy back into the .sdf if this connection changed it since it last wrote.</summary>
         public override void Close()
         {
             base.Close();
             if (copy == null) return;
-            SqlCeEngine.Pack(copy, source, Signature);
+            if (changed)
+                SqlCeEngine.Pack(copy, source, signature);
             File.Delete(copy);
             copy = null;
         }
@@ -69,8 +80,10 @@ namespace System.Data.SqlServerCe
         /// <summary>Writes what a statement changed back into the .sdf, outside a transaction.</summary>
         internal void Flush()
         {
-            if (copy != null && Transaction == null)
-                SqlCeEngine.Pack(copy, source, Signature);
+            if (copy == null) return;
+            changed = Transaction != null;
+            if (!changed)
+                SqlCeEngine.Pack(copy, source, signature);
         }
 
         public override SqliteCommand CreateCommand()
