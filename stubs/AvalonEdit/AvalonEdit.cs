@@ -2,7 +2,8 @@
 // It keeps the members that SdfBrowser's MainWindow, TextViewer and CompletionData call: a plain
 // WPF text box does the editing, beside a margin of line numbers, and a completion window lists
 // the entries that start with the word typed since it opened and puts the chosen one in the
-// word's place; nothing is chosen until part of a word is typed or an arrow key picks one. A highlighting definition is read, but the text is shown plain.
+// word's place; nothing is chosen until part of a word is typed or an arrow key picks one.
+// A highlighting definition is read, but the text is shown plain.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
