@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing.Printing;
+using System.Linq;
 using System.Windows.Forms;
 using CyvaRia;
 using Xunit;
@@ -49,6 +50,23 @@ namespace Tests
             Assert.Equal(new[] { "Name", "Price" }, asked);
             Assert.Equal(3.75m, decimal.Parse(total));
             Assert.Equal(new[] { 1, 2 }, report.ShowColumns);
+        }
+
+        [Fact]
+        public void PageSetupBeforeAnyPrintShowsItsDialog()
+        {
+            grid.Init(conn, "select Name from Items");
+            grid.Fill();
+            using (var answer = new Timer { Interval = 200 })
+            {
+                answer.Tick += delegate
+                {
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                        dialog.DialogResult = DialogResult.OK;
+                };
+                answer.Start();
+                Assert.True(grid.Report.PageSetup());
+            }
         }
 
         // A date edited as a user does: the picker under .NET, Mono's own text box in its place.

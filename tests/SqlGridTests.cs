@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.Data.SqlServerCe;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
 using CyvaRia;
 using Xunit;
 
@@ -31,6 +34,9 @@ namespace Tests
             Assert.Equal(3, grid.Rows.Count - 1);
             Assert.Equal(typeof(DateTime), grid.Columns["Born"].ValueType);
             Assert.False(grid.IsModified);
+            // The new row, last, has no values.
+            grid.ColorizeOnValueChange(Color.Yellow, 1);
+            Assert.Equal(Color.Yellow, grid[1, 2].Style.BackColor);
 
             DataView view = (DataView)grid.DataSource;
             view[0]["Name"] = "Anna";
@@ -61,6 +67,7 @@ namespace Tests
             grid.Init(conn, "select Name, Age from People");
             grid.Filter = "Age > 25";
             grid.Order = "Age desc";
+            grid.Sortable = false;
             grid.Fill();
             grid.Refill();
             Assert.Equal(2, grid.Rows.Count);
@@ -68,6 +75,7 @@ namespace Tests
             Assert.Equal("Ann", grid[0, 1].Value);
             Assert.True(grid.ReadOnly);
             Assert.False(grid.AllowUserToAddRows);
+            Assert.All(grid.Columns.Cast<DataGridViewColumn>(), c => Assert.Equal(DataGridViewColumnSortMode.NotSortable, c.SortMode));
         }
 
         [Fact]

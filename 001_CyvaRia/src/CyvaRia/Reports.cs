@@ -72,6 +72,7 @@ namespace CyvaRia
 
     public bool PageSetup()
     {
+      if (reportDocument == null)   PrinterSetup(false);
       PageSetupDialog dialog = new PageSetupDialog();
       dialog.Document = reportDocument;
       dialog.PageSettings.Landscape = landscape;
@@ -101,8 +102,8 @@ namespace CyvaRia
     public void Print(bool quickPrint)
     {
       if (reportDocument == null)   PrinterSetup(false);
-      // A handler is added on every call, so repeated prints register QueryPageSettings more than
-      // once.
+      // Removed before it is added, so repeated prints register QueryPageSettings only once.
+      reportDocument.QueryPageSettings -= new System.Drawing.Printing.QueryPageSettingsEventHandler(QueryPageSettings);
       reportDocument.QueryPageSettings += new System.Drawing.Printing.QueryPageSettingsEventHandler(QueryPageSettings);
       CustomReport report = new CustomReport(this);
       reportDocument.ReportMaker = report;
@@ -124,6 +125,7 @@ namespace CyvaRia
     public bool PrintPreview(bool quickPrint)
     {
       if (reportDocument == null)   PrinterSetup(false);
+      reportDocument.QueryPageSettings -= new System.Drawing.Printing.QueryPageSettingsEventHandler(QueryPageSettings);
       reportDocument.QueryPageSettings += new System.Drawing.Printing.QueryPageSettingsEventHandler(QueryPageSettings);
       CustomReport report = new CustomReport(this);
       reportDocument.ReportMaker = report;
@@ -144,6 +146,7 @@ namespace CyvaRia
       }
       dialog.Document = reportDocument;
       dialog.ShowDialog();
+      dialog.Dispose();
       return true;
     }
 

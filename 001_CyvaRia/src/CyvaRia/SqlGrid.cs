@@ -188,12 +188,10 @@ namespace CyvaRia
     {
       update = query;
       dataAdapter.UpdateCommand = _createCommand(update, connection);
-      // A null parameter array returns before SetAllowedGridModifications, so the grid's edit
-      // permissions are not updated by this call.
-      if (queryParameters == null) return;
-
-      foreach (IDbDataParameter parameter in queryParameters)
-        dataAdapter.UpdateCommand.Parameters.Add(parameter);
+      // A null parameter array adds none, and the grid's edit permissions are still updated.
+      if (queryParameters != null)
+        foreach (IDbDataParameter parameter in queryParameters)
+          dataAdapter.UpdateCommand.Parameters.Add(parameter);
       SetAllowedGridModifications();
     }
 
@@ -201,9 +199,9 @@ namespace CyvaRia
     {
       insert = query;
       dataAdapter.InsertCommand = _createCommand(insert, connection);
-      if (queryParameters == null) return;
-      foreach (IDbDataParameter parameter in queryParameters)
-        dataAdapter.InsertCommand.Parameters.Add(parameter);
+      if (queryParameters != null)
+        foreach (IDbDataParameter parameter in queryParameters)
+          dataAdapter.InsertCommand.Parameters.Add(parameter);
       SetAllowedGridModifications();
     }
 
@@ -211,10 +209,9 @@ namespace CyvaRia
     {
       delete = query;
       dataAdapter.DeleteCommand = _createCommand(delete, connection);
-      if (queryParameters == null) return;
-
-      foreach (IDbDataParameter parameter in queryParameters)
-        dataAdapter.DeleteCommand.Parameters.Add(parameter);
+      if (queryParameters != null)
+        foreach (IDbDataParameter parameter in queryParameters)
+          dataAdapter.DeleteCommand.Parameters.Add(parameter);
       SetAllowedGridModifications();
     }
 
@@ -260,6 +257,8 @@ namespace CyvaRia
 
       SetAllowedGridModifications();
       AlignColumns();
+      // Columns that a fill makes are sortable, so a grid that forbids sorting forbids it again.
+      if (!sortable)  Sortable = false;
 
       SetColumnNames();
       // A new report is built on each fill, so any settings made on the old Report object are
@@ -499,9 +498,9 @@ namespace CyvaRia
       foreach (DataGridViewCell cell in Rows[0].Cells)
         cell.Style.BackColor = color;
       // Each row is compared with the row above it, so the first row is always coloured. A null
-      // cell value in this column would throw here.
+      // cell value, as in the new row, reads as an empty text.
       for (int i = 1; i < Rows.Count; ++i)
-        if (Rows[i].Cells[column].Value.ToString() != Rows[i - 1].Cells[column].Value.ToString())
+        if (Convert.ToString(Rows[i].Cells[column].Value) != Convert.ToString(Rows[i - 1].Cells[column].Value))
           foreach (DataGridViewCell cell in Rows[i].Cells)
             cell.Style.BackColor = color;
     }
