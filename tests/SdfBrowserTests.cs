@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using CyvaRia;
 using SdfBrowser;
 using Xunit;
@@ -114,6 +117,22 @@ namespace Tests
             {
                 Assert.Equal(0, RegistrySetterTests.Run(dir, "rem " + ext));
             }
+        }
+
+        // Made without its constructor: its completion entries are WPF types, which Mono does not load.
+        [Fact]
+        public void TemplatesOfATableWithoutPrimaryKeyEndInWhere()
+        {
+            var gen = (SqlGenerator)FormatterServices.GetUninitializedObject(typeof(SqlGenerator));
+            var log = new SqlGenerator.TableStructure { Name = "Log" };
+            log.Columns.Add(new SqlGenerator.ColumnStructure { Name = "Line" });
+            log.Columns.Add(new SqlGenerator.ColumnStructure { Name = "Count", IsNumeric = true });
+            typeof(SqlGenerator).GetField("tables", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(gen, new Dictionary<string, SqlGenerator.TableStructure> { { "Log", log } });
+            Assert.Equal("update [Log] set [Line]='{0}', [Count]={1} where ", gen.Update("Log"));
+            Assert.Equal("delete from [Log] where ", gen.Delete("Log"));
+            log.PrimaryKeyColumns.Add("Line");
+            Assert.Equal("delete from [Log] where [Line]={0}", gen.Delete("Log"));
         }
 
         // SqlGenerator's completion entries are WPF types, which Mono does not load: its schema

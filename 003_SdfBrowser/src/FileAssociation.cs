@@ -27,27 +27,27 @@ namespace SdfBrowser
 
         public bool ExistsOwn()
         {
-            RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            using RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
             if (extension == null) { return false; }
 
             var appLink = extension.GetValue("", string.Empty)
                 .ToString();
             if (string.IsNullOrEmpty(appLink)) { return false; }
 
-            RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
+            using RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
             if (application == null) {  return false; }
 
-            RegistryKey menu = application.OpenSubKey("shell\\open\\command\\", false);
+            using RegistryKey menu = application.OpenSubKey("shell\\open\\command\\", false);
             if (menu == null) { return false; }
 
             try
             {
                 var open = menu.GetValue("", string.Empty).ToString().ToLower();
 
-                // Keeps the text before "%" minus one character: "c:\app.exe %1" gives
-                // "c:\app.exe". A command with no "%", or with "%" first, makes Substring throw,
-                // and the catch returns false.
-                open = open.Substring(0, open.IndexOf("%") - 1);
+                // Keeps the text before "%" minus one character, without the quotes around the
+                // path: "c:\app.exe %1" and "\"c:\app.exe\" \"%1\"" give "c:\app.exe". A command
+                // with no "%", or with "%" first, makes Substring throw, and the catch returns false.
+                open = open.Substring(0, open.IndexOf("%") - 1).Trim().Trim('"');
                 // The match ignores case but must otherwise be exact.
                 if (app.ToLower() != open) { return false; }
             }
@@ -60,19 +60,19 @@ namespace SdfBrowser
 
         public bool ExistsAny()
         {
-            RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            using RegistryKey extension = Registry.ClassesRoot.OpenSubKey("." + ext, false);
             if (extension == null) { return false; }
 
             var appLink = extension.GetValue("", string.Empty)
                 .ToString();
             if (string.IsNullOrEmpty(appLink)) { return false; }
 
-            RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
+            using RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
             if (application == null) { return false; }
 
             // Any application counts if its ProgID has a Shell subkey.
-            application = Registry.ClassesRoot.OpenSubKey(appLink + "\\Shell", false);
-            if (application == null) { return false; }
+            using RegistryKey shell = Registry.ClassesRoot.OpenSubKey(appLink + "\\Shell", false);
+            if (shell == null) { return false; }
 
             return true;
         }

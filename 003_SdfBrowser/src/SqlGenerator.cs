@@ -251,8 +251,9 @@ namespace SdfBrowser
                 b.AppendFormat("[{0}]={{{1}}} and ", key, useCounter ? i.ToString(CultureInfo.InvariantCulture) : "?");
                 i++;
             }
-            // Removes the last " and ".
-            b.Remove(b.Length - 5, 5);
+            // Removes the last " and "; a table with no primary key keeps " where " for the user
+            // to complete.
+            if (tables[table].PrimaryKeyColumns.Count > 0) b.Remove(b.Length - 5, 5);
             return b.ToString();
         }
 
@@ -288,7 +289,9 @@ namespace SdfBrowser
                 b.AppendFormat("[{0}]={{{1}}} and ", key, useCounter ? i.ToString(CultureInfo.InvariantCulture) : "?");
                 i++;
             }
-            b.Remove(b.Length - 5, 5);
+            // Removes the last " and "; a table with no primary key keeps " where " for the user
+            // to complete.
+            if (tables[table].PrimaryKeyColumns.Count > 0) b.Remove(b.Length - 5, 5);
             return b.ToString();
         }
         #endregion

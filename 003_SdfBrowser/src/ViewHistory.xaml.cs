@@ -46,7 +46,7 @@ namespace SdfBrowser
             history.Remove(list.SelectedItem.ToString());
             // Items is replaced, so PropertyChanged must be raised for the bound ListBox to show
             // the removal.
-            Items = history.Items.Select(i => i.val);
+            Items = history.Items.OrderByDescending(i => i.date).Select(i => i.val);
             OnPropertyChanged("Items");
             history.Save();
         }
