@@ -8,7 +8,7 @@ namespace Tests
 {
     public class RegistrySetterTests : IDisposable
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string dir = Path.Combine(Path.GetTempPath(), "My Apps " + Path.GetRandomFileName());
         readonly string ext = "rst" + Path.GetRandomFileName().Substring(0, 5);
 
         public RegistrySetterTests()
@@ -70,7 +70,7 @@ namespace Tests
         public void AddThenRemoveRegistersTheOtherExe()
         {
             Assert.Equal(1, Run(dir, "add " + ext));
-            Assert.Equal(Path.Combine(dir, "Viewer.exe") + " %1", Command(ext));
+            Assert.Equal("\"" + Path.Combine(dir, "Viewer.exe") + "\" \"%1\"", Command(ext));
             Assert.Equal(1, Run(dir, "add " + ext));
             Assert.Equal(0, Run(dir, "rem " + ext));
             Assert.False(Exists("." + ext));
@@ -83,12 +83,12 @@ namespace Tests
             new RegistrySetter.FileAssociation(ext, "/opt/Other.exe").Create();
 
             Assert.Equal(0, Run(dir, "add " + ext));
-            Assert.Equal("/opt/Other.exe %1", Command(ext));
+            Assert.Equal("\"/opt/Other.exe\" \"%1\"", Command(ext));
             Assert.Equal(0, Run(dir, "rem " + ext));
-            Assert.Equal("/opt/Other.exe %1", Command(ext));
+            Assert.Equal("\"/opt/Other.exe\" \"%1\"", Command(ext));
 
             Assert.Equal(1, Run(dir, "force " + ext));
-            Assert.Equal(Path.Combine(dir, "Viewer.exe") + " %1", Command(ext));
+            Assert.Equal("\"" + Path.Combine(dir, "Viewer.exe") + "\" \"%1\"", Command(ext));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace RegistrySetter
         /// </summary>
         public bool ExistsOwn()
         {
-            RegistryKey extNode = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            using RegistryKey extNode = Registry.ClassesRoot.OpenSubKey("." + ext, false);
             if (extNode == null)
             {
                 return false;
@@ -47,13 +47,13 @@ namespace RegistrySetter
                 return false;
             }
 
-            RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
+            using RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
             if (defaultNode == null)
             {
                 return false;
             }
 
-            RegistryKey appNode = defaultNode.OpenSubKey("shell\\open\\command\\", false);
+            using RegistryKey appNode = defaultNode.OpenSubKey("shell\\open\\command\\", false);
             if (appNode == null)
             {
                 return false;
@@ -62,10 +62,11 @@ namespace RegistrySetter
             try
             {
                 string cmd = appNode.GetValue("", string.Empty).ToString().ToLower();
-                // Keeps the text before the space that precedes the first "%". Example:
-                // "c:\tools\viewer.exe %1" becomes "c:\tools\viewer.exe". A command with no "%"
+                // Keeps the text before the space that precedes the first "%", without the quotes
+                // around the path. Example: "\"c:\tools\viewer.exe\" \"%1\"", or the unquoted
+                // "c:\tools\viewer.exe %1", becomes "c:\tools\viewer.exe". A command with no "%"
                 // throws here and counts as not ours.
-                cmd = cmd.Substring(0, cmd.IndexOf("%") - 1);
+                cmd = cmd.Substring(0, cmd.IndexOf("%") - 1).Trim().Trim('"');
                 if (app.ToLower() != cmd)
                 {
                     return false;
@@ -85,7 +86,7 @@ namespace RegistrySetter
         /// </summary>
         public bool ExistsAny()
         {
-            RegistryKey extNode = Registry.ClassesRoot.OpenSubKey("." + ext, false);
+            using RegistryKey extNode = Registry.ClassesRoot.OpenSubKey("." + ext, false);
             if (extNode == null)
             {
                 return false;
@@ -97,14 +98,14 @@ namespace RegistrySetter
                 return false;
             }
 
-            RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
+            using RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
             if (defaultNode == null)
             {
                 return false;
             }
 
-            defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO + "\\Shell", false);
-            if (defaultNode == null)
+            using RegistryKey shellNode = Registry.ClassesRoot.OpenSubKey(defaultO + "\\Shell", false);
+            if (shellNode == null)
             {
                 return false;
             }
@@ -132,32 +133,33 @@ namespace RegistrySetter
             extNode.SetValue("", docName);
             extNode.Close();
 
-            extNode = Registry.ClassesRoot.CreateSubKey(docName);
+            using RegistryKey docNode = Registry.ClassesRoot.CreateSubKey(docName);
+            if (docNode == null)
+            {
+                throw new Exception("Can not create registry entry");
+            }
+
+            using RegistryKey shellNode = docNode.CreateSubKey("Shell");
+            if (shellNode == null)
+            {
+                throw new Exception("Can not create registry entry");
+            }
+
+            using RegistryKey openNode = shellNode.CreateSubKey("Open");
+            if (openNode == null)
+            {
+                throw new Exception("Can not create registry entry");
+            }
+
+            extNode = openNode.CreateSubKey("Command");
             if (extNode == null)
             {
                 throw new Exception("Can not create registry entry");
             }
 
-            extNode = extNode.CreateSubKey("Shell");
-            if (extNode == null)
-            {
-                throw new Exception("Can not create registry entry");
-            }
-
-            extNode = extNode.CreateSubKey("Open");
-            if (extNode == null)
-            {
-                throw new Exception("Can not create registry entry");
-            }
-
-            extNode = extNode.CreateSubKey("Command");
-            if (extNode == null)
-            {
-                throw new Exception("Can not create registry entry");
-            }
-
-            // The " %1" suffix is what ExistsOwn strips before comparing.
-            extNode.SetValue("", app + " %1");
+            // Quoted, so that a path or file name with spaces stays one argument. ExistsOwn strips
+            // the quotes and the "%1" before comparing.
+            extNode.SetValue("", "\"" + app + "\" \"%1\"");
             if (extNode == null)
             {
                 throw new Exception("Can not create registry entry");

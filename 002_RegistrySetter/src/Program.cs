@@ -116,15 +116,16 @@ namespace RegistrySetter
                 string instanceName = null;
                 // Performance counter instances of processes with the same name are "name",
                 // "name#1", "name#2" and so on. The loop looks for the instance whose process ID
-                // is ours.
+                // is ours; with none, there is no parent to give.
                 for (int i = 0; i < processes.Length; i++)
                 {
-                    instanceName = (i == 0) ? currentProcess.ProcessName : currentProcess.ProcessName + "#" + i;
-                    PerformanceCounter idCounter = new PerformanceCounter("Process", "ID Process", instanceName);
-                    if ((int)idCounter.NextValue() == currentProcess.Id) { break; }
+                    string name = (i == 0) ? currentProcess.ProcessName : currentProcess.ProcessName + "#" + i;
+                    using PerformanceCounter idCounter = new PerformanceCounter("Process", "ID Process", name);
+                    if ((int)idCounter.NextValue() == currentProcess.Id) { instanceName = name; break; }
                 }
+                if (instanceName == null) { return null; }
 
-                PerformanceCounter parentCounter = new PerformanceCounter("Process", "Creating Process ID", instanceName);
+                using PerformanceCounter parentCounter = new PerformanceCounter("Process", "Creating Process ID", instanceName);
                 Process parentProcess = Process.GetProcessById((int)parentCounter.NextValue());
                 return parentProcess.MainModule.FileName;
             }
