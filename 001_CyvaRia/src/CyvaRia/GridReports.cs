@@ -24,9 +24,6 @@ namespace CyvaRia
     public string[] ColumnNames = null;
     public bool AllowMultiPageWidth = false;
 
-    // Make document method implementation
-    private MakeDocumentImplementation MakeDocImpl = null;
-
     // The data must be defined with delegate SummaryRowH to
     // be able to print the summary
     public delegate string SummaryRowHandler(string columnName, DataView dataView);

@@ -46,21 +46,21 @@ namespace CyvaRia
 
     public bool PrinterSetup(bool withDialog)
     {
-      PrintDialog printDialog1 = new PrintDialog();
+      PrintDialog printDialog = new PrintDialog();
 
-      printDialog1.AllowSelection = false;
-      printDialog1.AllowSomePages = true;
+      printDialog.AllowSelection = false;
+      printDialog.AllowSomePages = true;
       if (reportDocument == null)   reportDocument = new ReportDocument();
-      printDialog1.Document = reportDocument;
-      if (printerSettings != null)  printDialog1.PrinterSettings = printerSettings;
+      printDialog.Document = reportDocument;
+      if (printerSettings != null)  printDialog.PrinterSettings = printerSettings;
       else                          printerSettings = new System.Drawing.Printing.PrinterSettings();
       if (withDialog)
       {
-        DialogResult result = printDialog1.ShowDialog();
+        DialogResult result = printDialog.ShowDialog();
         if (result == DialogResult.OK)
         {
           // get new printer settings
-          printerSettings = printDialog1.PrinterSettings;
+          printerSettings = printDialog.PrinterSettings;
           return true;
         }
         else 
