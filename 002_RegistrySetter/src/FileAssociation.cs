@@ -41,27 +41,27 @@ namespace RegistrySetter
             }
 
             // The default value of ".ext" names the key that holds the open command.
-            string defaultO = extNode.GetValue("", string.Empty).ToString();
-            if (defaultO == "")
+            string progId = extNode.GetValue("", string.Empty).ToString();
+            if (progId == "")
             {
                 return false;
             }
 
-            using RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
-            if (defaultNode == null)
+            using RegistryKey progIdNode = Registry.ClassesRoot.OpenSubKey(progId, false);
+            if (progIdNode == null)
             {
                 return false;
             }
 
-            using RegistryKey appNode = defaultNode.OpenSubKey("shell\\open\\command\\", false);
-            if (appNode == null)
+            using RegistryKey commandNode = progIdNode.OpenSubKey("shell\\open\\command\\", false);
+            if (commandNode == null)
             {
                 return false;
             }
 
             try
             {
-                string cmd = appNode.GetValue("", string.Empty).ToString().ToLower();
+                string cmd = commandNode.GetValue("", string.Empty).ToString().ToLower();
                 // Keeps the text before the space that precedes the first "%", without the quotes
                 // around the path. Example: "\"c:\tools\viewer.exe\" \"%1\"", or the unquoted
                 // "c:\tools\viewer.exe %1", becomes "c:\tools\viewer.exe". A command with no "%"
@@ -92,19 +92,19 @@ namespace RegistrySetter
                 return false;
             }
 
-            string defaultO = extNode.GetValue("", string.Empty).ToString();
-            if (defaultO == "")
+            string progId = extNode.GetValue("", string.Empty).ToString();
+            if (progId == "")
             {
                 return false;
             }
 
-            using RegistryKey defaultNode = Registry.ClassesRoot.OpenSubKey(defaultO, false);
-            if (defaultNode == null)
+            using RegistryKey progIdNode = Registry.ClassesRoot.OpenSubKey(progId, false);
+            if (progIdNode == null)
             {
                 return false;
             }
 
-            using RegistryKey shellNode = Registry.ClassesRoot.OpenSubKey(defaultO + "\\Shell", false);
+            using RegistryKey shellNode = Registry.ClassesRoot.OpenSubKey(progId + "\\Shell", false);
             if (shellNode == null)
             {
                 return false;
@@ -151,21 +151,21 @@ namespace RegistrySetter
                 throw new Exception("Can not create registry entry");
             }
 
-            extNode = openNode.CreateSubKey("Command");
-            if (extNode == null)
+            RegistryKey commandNode = openNode.CreateSubKey("Command");
+            if (commandNode == null)
             {
                 throw new Exception("Can not create registry entry");
             }
 
             // Quoted, so that a path or file name with spaces stays one argument. ExistsOwn strips
             // the quotes and the "%1" before comparing.
-            extNode.SetValue("", "\"" + app + "\" \"%1\"");
-            if (extNode == null)
+            commandNode.SetValue("", "\"" + app + "\" \"%1\"");
+            if (commandNode == null)
             {
                 throw new Exception("Can not create registry entry");
             }
 
-            extNode.Close();
+            commandNode.Close();
         }
 
         public void Remove()
