@@ -21,7 +21,7 @@ namespace SdfBrowser
 	        Description = descr;
 	    }
 
-	    public System.Windows.Media.ImageSource Image
+	    public ImageSource Image
 	    {
 			get { return null;}
 		}

@@ -37,12 +37,12 @@ namespace SdfBrowser
             using RegistryKey application = Registry.ClassesRoot.OpenSubKey(appLink, false);
             if (application == null) {  return false; }
 
-            using RegistryKey menu = application.OpenSubKey("shell\\open\\command\\", false);
-            if (menu == null) { return false; }
+            using RegistryKey command = application.OpenSubKey("shell\\open\\command\\", false);
+            if (command == null) { return false; }
 
             try
             {
-                var open = menu.GetValue("", string.Empty).ToString().ToLower();
+                var open = command.GetValue("", string.Empty).ToString().ToLower();
 
                 // Keeps the text before "%" minus one character, without the quotes around the
                 // path: "c:\app.exe %1" and "\"c:\app.exe\" \"%1\"" give "c:\app.exe". A command

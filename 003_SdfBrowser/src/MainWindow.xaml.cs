@@ -50,11 +50,11 @@ namespace SdfBrowser
 			InitializeComponent();
 			DataContext = this;
 
-			string highlighrFile = Path.Combine(Misc.ExeDirectory, "SqlHighlighting.xshd");
+			string highlightFile = Path.Combine(Misc.ExeDirectory, "SqlHighlighting.xshd");
 
-			if (File.Exists(highlighrFile))
+			if (File.Exists(highlightFile))
 			{
-				using (XmlTextReader reader = new XmlTextReader(highlighrFile))
+				using (XmlTextReader reader = new XmlTextReader(highlightFile))
 				{
 					editor.SyntaxHighlighting = HighlightingLoader.Load(reader, HighlightingManager.Instance);
 				}
@@ -91,8 +91,8 @@ namespace SdfBrowser
 				// is escaped with Regex.Escape. The capture needs at least three characters
 				// and drops surrounding quotes and whitespace; for example,
 				// `"C:\Apps\SdfBrowser.exe" "D:\my data\a.sdf"` yields `D:\my data\a.sdf`.
-				string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", System.Text.RegularExpressions.Regex.Escape(Environment.GetCommandLineArgs()[0]));
-				string path = RegexCaptures.ExtractOne(pattern, Environment.CommandLine, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+				string pattern = String.Format("^\\s*\"?{0}\"?\\s+\"?(\\S.+[^\\s\"])\"?\\s*$", Regex.Escape(Environment.GetCommandLineArgs()[0]));
+				string path = RegexCaptures.ExtractOne(pattern, Environment.CommandLine, RegexOptions.IgnoreCase);
 
 				if (File.Exists(path))
 				{
@@ -695,7 +695,7 @@ namespace SdfBrowser
 			db.Reconnect();
 		}
 
-		private void print_Click(object senderx, RoutedEventArgs ex)
+		private void print_Click(object sender, RoutedEventArgs e)
 		{
 			DaPrintDocument doc = new DaPrintDocument();
 
@@ -857,7 +857,7 @@ namespace SdfBrowser
 			try
 			{
 				if (DbPath != null)
-					System.Diagnostics.Process.Start(Path.GetDirectoryName(DbPath));
+					Process.Start(Path.GetDirectoryName(DbPath));
 			}
 			catch (Exception ex)
 			{

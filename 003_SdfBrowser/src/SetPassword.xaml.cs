@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 namespace SdfBrowser {
     /// <summary>
     /// Interaction logic for SetPassword.xaml
@@ -20,7 +19,7 @@ namespace SdfBrowser {
                 return;
             }
             this.OldPassword = this.pass.Password;
-            this.NewPassword =this. npass1.Password;
+            this.NewPassword = this.npass1.Password;
             // Setting DialogResult makes ShowDialog return true, so callers read the passwords
             // only after OK.
             this.DialogResult = true;

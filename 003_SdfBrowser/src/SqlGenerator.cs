@@ -100,8 +100,8 @@ namespace SdfBrowser
             foreach (var table in dbOp.QueryColumn("select table_name from information_schema.tables"))
             {
                 tables.Add(table, new TableStructure { Name = table });
-                var dsrc = dbOp.QueryMatrix(string.Format("select COLUMN_NAME, DATA_TYPE, COLUMN_DEFAULT, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, IS_NULLABLE, AUTOINC_SEED from information_schema.columns where TABLE_NAME='{0}' order by ORDINAL_POSITION", EscapeLiteral(table)));
-                foreach (var value in dsrc)
+                var columnRows = dbOp.QueryMatrix(string.Format("select COLUMN_NAME, DATA_TYPE, COLUMN_DEFAULT, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, IS_NULLABLE, AUTOINC_SEED from information_schema.columns where TABLE_NAME='{0}' order by ORDINAL_POSITION", EscapeLiteral(table)));
+                foreach (var value in columnRows)
                 {
                     tables[table].Columns.Add(new ColumnStructure
                                                   {
@@ -115,22 +115,22 @@ namespace SdfBrowser
                                                   });
                 }
 
-                foreach (var idx in dbOp.QueryColumn(string.Format("select COLUMN_NAME from information_schema.indexes where TABLE_NAME='{0}' and PRIMARY_KEY=1 order by ORDINAL_POSITION", EscapeLiteral(table))))
+                foreach (var key in dbOp.QueryColumn(string.Format("select COLUMN_NAME from information_schema.indexes where TABLE_NAME='{0}' and PRIMARY_KEY=1 order by ORDINAL_POSITION", EscapeLiteral(table))))
                 {
-                    tables[table].PrimaryKeyColumns.Add(idx);
+                    tables[table].PrimaryKeyColumns.Add(key);
                 }
 
                 // Primary key indexes are handled above, so only the other indexes are read here.
-                foreach (var ind in dbOp.QueryColumn(string.Format("select distinct INDEX_NAME from information_schema.indexes where TABLE_NAME='{0}' and PRIMARY_KEY=0", EscapeLiteral(table))))
+                foreach (var indexName in dbOp.QueryColumn(string.Format("select distinct INDEX_NAME from information_schema.indexes where TABLE_NAME='{0}' and PRIMARY_KEY=0", EscapeLiteral(table))))
                 {
-                    var index = new IndexStructure { Name = ind };
-                    foreach (var column in dbOp.QueryColumn(string.Format("select COLUMN_NAME from information_schema.indexes where TABLE_NAME='{0}' and INDEX_NAME='{1}' order by ORDINAL_POSITION", EscapeLiteral(table), EscapeLiteral(ind))))
+                    var index = new IndexStructure { Name = indexName };
+                    foreach (var column in dbOp.QueryColumn(string.Format("select COLUMN_NAME from information_schema.indexes where TABLE_NAME='{0}' and INDEX_NAME='{1}' order by ORDINAL_POSITION", EscapeLiteral(table), EscapeLiteral(indexName))))
                     {
                         index.Columns.Add(column);
                     }
                     // Uniqueness is read from the first column row only, since it is the same for
                     // the whole index.
-                    index.IsUnique = dbOp.QueryElement(string.Format("select [UNIQUE] from information_schema.indexes where TABLE_NAME='{0}' and INDEX_NAME='{1}' and ORDINAL_POSITION=1", EscapeLiteral(table), EscapeLiteral(ind))) == "True";
+                    index.IsUnique = dbOp.QueryElement(string.Format("select [UNIQUE] from information_schema.indexes where TABLE_NAME='{0}' and INDEX_NAME='{1}' and ORDINAL_POSITION=1", EscapeLiteral(table), EscapeLiteral(indexName))) == "True";
                     tables[table].Indexes.Add(index);
                 }
             }
@@ -187,9 +187,9 @@ namespace SdfBrowser
                     {
                         // The key buffer is reused for each index, so it is emptied first.
                         keys.Remove(0, keys.Length);
-                        foreach (var id in index.Columns)
+                        foreach (var column in index.Columns)
                         {
-                            keys.AppendFormat("[{0}],", id);
+                            keys.AppendFormat("[{0}],", column);
                         }
                         keys.Remove(keys.Length - 1, 1);
                         b.AppendFormat("create {0}index {1} on [{2}] ({3});{4}", index.IsUnique ? "unique " : "", index.Name, table.Name, keys, Environment.NewLine);
